@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using InMorph.Communication;
 using InMorph.Parsers;
 using Xunit;
@@ -19,7 +20,7 @@ namespace InMorph.Tests
             "PID|1|S-" + controlId + "\rOBX|1|NM|WBC^White cells||7.5\rNTE|1|Pictures|iVBORw0KGgo=\r";
 
         [Fact]
-        public void AcknowledgesEachFrameAndRaisesItWithoutPictures()
+        public async Task AcknowledgesEachFrameAndRaisesItWithoutPictures()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -43,17 +44,17 @@ namespace InMorph.Tests
                     var stream = client.GetStream();
                     var twoFrames = new List<byte>(Frame(Message("A1")));
                     twoFrames.AddRange(Frame(Message("A2")));
-                    stream.Write(twoFrames.ToArray(), 0, twoFrames.Count);
+                    await stream.WriteAsync(twoFrames.ToArray(), 0, twoFrames.Count);
                     var split = Frame(Message("A3"));
-                    stream.Write(split, 0, 20);
-                    Thread.Sleep(200);
-                    stream.Write(split, 20, split.Length - 20);
+                    await stream.WriteAsync(split, 0, 20);
+                    await Task.Delay(200);
+                    await stream.WriteAsync(split, 20, split.Length - 20);
 
                     var acks = new StringBuilder();
                     var buffer = new byte[4096];
-                    stream.ReadTimeout = 5000;
+                    var timeout = new CancellationTokenSource(5000).Token;
                     while (acks.ToString().Split('\x1c').Length <= 3)
-                        acks.Append(Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length)));
+                        acks.Append(Encoding.UTF8.GetString(buffer, 0, await stream.ReadAsync(buffer, 0, buffer.Length, timeout)));
 
                     Assert.Contains("MSA|AA|A1\r", acks.ToString());
                     Assert.Contains("MSA|AA|A2\r", acks.ToString());
