@@ -1,14 +1,17 @@
 using System;
 using System.Text;
 using System.Threading;
+using EasyAnalyzerGateway.ClientNotifications;
+using EasyAnalyzerGateway.Core.Data;
 using InMorph.Communication;
 using InMorph.Configuration;
+using InMorph.Notifications;
 using InMorph.Parsers;
 
 namespace InMorph
 {
     /// <summary>
-    /// Запуск адаптера: настройки, проверка, приём результатов от InMorph до Ctrl+C
+    /// Запуск адаптера: настройки, проверка, приём результатов от InMorph и опрос уведомлений до Ctrl+C
     /// </summary>
     public static class Program
     {
@@ -38,6 +41,22 @@ namespace InMorph
                 stopped.Set();
             };
 
+            InMorphNotificationTransportHost transportHost = null;
+            ClientNotificationService notifications = null;
+            if (config.NotificationsEnabled)
+            {
+                transportHost = new InMorphNotificationTransportHost(config);
+                notifications = new ClientNotificationService(
+                    new InMorphNotificationConfiguration(config),
+                    new InMorphNotificationDatabase(new DatabaseManager(config.DatabasePath)),
+                    transportHost.Transport,
+                    InMorphNotificationConstants.TablePrefix);
+                notifications.NotificationReceived += (sender, notification) =>
+                    Console.WriteLine($"Уведомление {notification.Id}: {notification.Message}");
+                notifications.ErrorOccurred += (sender, message) => Console.WriteLine("Ошибка опроса уведомлений: " + message);
+                notifications.Start();
+            }
+
             using (var server = new InMorphTcpServer())
             {
                 server.ConnectionAccepted += (sender, e) => Console.WriteLine("Анализатор подключился");
@@ -49,6 +68,9 @@ namespace InMorph
                 Console.WriteLine($"Приём от InMorph на порту {config.TcpListenPort}. Выход: Ctrl+C");
                 stopped.WaitOne();
             }
+
+            notifications?.Dispose();
+            transportHost?.Dispose();
 
             return 0;
         }

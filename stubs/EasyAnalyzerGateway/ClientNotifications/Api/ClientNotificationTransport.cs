@@ -1,5 +1,7 @@
 // Заглушка: заменяет класс библиотеки шлюза EasyAnalyzerGateway.ClientNotifications, которой здесь нет.
 using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace EasyAnalyzerGateway.ClientNotifications.Api
 {
@@ -8,6 +10,8 @@ namespace EasyAnalyzerGateway.ClientNotifications.Api
     /// </summary>
     public class ClientNotificationTransport : IClientNotificationTransport
     {
+        private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
+
         private readonly HttpClient _httpClient;
         private readonly string _baseUrl;
 
@@ -15,6 +19,16 @@ namespace EasyAnalyzerGateway.ClientNotifications.Api
         {
             _httpClient = httpClient;
             _baseUrl = baseUrl;
+        }
+
+        public async Task<ClientNotification[]> GetNotificationsAsync()
+        {
+            using (var response = await _httpClient.GetAsync(_baseUrl + "/api/notifications").ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                return Serializer.Deserialize<ClientNotification[]>(json) ?? new ClientNotification[0];
+            }
         }
     }
 }

@@ -1,4 +1,6 @@
 // Заглушка: заменяет интерфейс библиотеки шлюза EasyAnalyzerGateway.ClientNotifications, которой здесь нет.
+using System.Threading.Tasks;
+
 namespace EasyAnalyzerGateway.ClientNotifications.Api
 {
     /// <summary>
@@ -6,5 +8,6 @@ namespace EasyAnalyzerGateway.ClientNotifications.Api
     /// </summary>
     public interface IClientNotificationTransport
     {
+        Task<ClientNotification[]> GetNotificationsAsync();
     }
 }
