@@ -30,11 +30,7 @@ namespace AdapterHttpApi
                 var authorization = request.Headers["Authorization"];
                 string equipmentId = null;
 
-                if (request.Url.AbsolutePath != "/api/notifications")
-                {
-                    response.StatusCode = 404;
-                }
-                else if (authorization == null || !authorization.StartsWith("Basic "))
+                if (authorization == null || !authorization.StartsWith("Basic "))
                 {
                     response.StatusCode = 401;
                 }

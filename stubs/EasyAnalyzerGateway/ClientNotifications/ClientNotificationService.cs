@@ -45,7 +45,7 @@ namespace EasyAnalyzerGateway.ClientNotifications
         /// </summary>
         public void Start()
         {
-            if (!_configuration.NotificationsEnabled || _cts != null)
+            if (!_configuration.NotificationsEnabled)
                 return;
 
             using (var connection = _database.GetConnection())

@@ -27,7 +27,7 @@ namespace EasyAnalyzerGateway.ClientNotifications.Api
             {
                 response.EnsureSuccessStatusCode();
                 var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                return Serializer.Deserialize<ClientNotification[]>(json) ?? new ClientNotification[0];
+                return Serializer.Deserialize<ClientNotification[]>(json);
             }
         }
     }
