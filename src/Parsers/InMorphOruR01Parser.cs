@@ -73,7 +73,7 @@ namespace InMorph.Parsers
             // Валидация обязательных полей (проверяем после обработки всех сегментов)
             result.SpecimenId = ResolveSpecimenIdForLis(obr2Placer, obr3Filler, pid2SampleId, obr4TestNumber);
 
-            if (string.IsNullOrEmpty(result.SpecimenId) && result.Results.Count == 0)
+            if (string.IsNullOrEmpty(result.SpecimenId) || result.Results.Count == 0)
                 return null;
 
             return result;

@@ -41,10 +41,13 @@ namespace InMorph.Tests
             Assert.Equal(expected, new InMorphOruR01Parser().Parse(message).SpecimenId);
         }
 
-        [Fact]
-        public void GivesNullForOtherMessageTypes()
+        [Theory]
+        [InlineData("ADT^A01", "PID|1|S-123\rOBX|1|NM|WBC||7.5")]
+        [InlineData("ORU^R01", "PID|1|\rOBR|1\rOBX|1|NM|WBC||7.5")]
+        [InlineData("ORU^R01", "PID|1|S-123\rOBR|1|||CBC")]
+        public void GivesNullForOtherMessageTypesOrWithoutSampleIdOrResults(string type, string body)
         {
-            var message = Msh.Replace("ORU^R01", "ADT^A01") + "\rPID|1|S-123\rOBX|1|NM|WBC||7.5\r";
+            var message = Msh.Replace("ORU^R01", type) + "\r" + body + "\r";
 
             Assert.Null(new InMorphOruR01Parser().Parse(message));
         }
