@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using EasyAnalyzerGateway.Core.Configuration;
+using InMorph.Notifications;
 
 namespace InMorph.Configuration
 {
@@ -93,8 +94,8 @@ namespace InMorph.Configuration
 
         private void ValidateNotificationSettings(List<string> errors)
         {
-            const int minPolling = 15;
-            const int maxPolling = 3600;
+            const int minPolling = InMorphNotificationConstants.MinNotificationsPollingIntervalSeconds;
+            const int maxPolling = InMorphNotificationConstants.MaxNotificationsPollingIntervalSeconds;
 
             if (_config.NotificationsEnabled)
             {
