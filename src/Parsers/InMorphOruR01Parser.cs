@@ -274,24 +274,24 @@ namespace InMorph.Parsers
         /// <summary>
         /// Извлечение первого компонента из HL7 поля (разделенного ^)
         /// </summary>
-        private static string ExtractHl7Component(string fields)
+        private static string ExtractHl7Component(string field)
         {
-            if (string.IsNullOrWhiteSpace(fields))
+            if (string.IsNullOrWhiteSpace(field))
                 return null;
 
-            var components = fields.Split('^');
+            var components = field.Split('^');
             return components.Length > 0 ? components[0].Trim() : null;
         }
 
         /// <summary>
         /// Извлечение компонента из определенного поля сегмента
         /// </summary>
-        private static string ExtractHl7Component(string fields, int fieldIndex)
+        private static string ExtractHl7Component(string segment, int fieldIndex)
         {
-            if (string.IsNullOrWhiteSpace(fields))
+            if (string.IsNullOrWhiteSpace(segment))
                 return null;
 
-            var splitFields = fields.Split('|');
+            var splitFields = segment.Split('|');
             if (splitFields.Length <= fieldIndex)
                 return null;
 
