@@ -61,14 +61,8 @@ namespace EasyAnalyzerGateway.ClientNotifications
             Task.Run(() => PollLoopAsync(token));
         }
 
-        public void Stop()
-        {
-            _cts?.Cancel();
-            _cts = null;
-        }
-
         /// <summary>
-        /// Опрос до Stop(): отмена прерывает ожидание и завершает цикл
+        /// Опрос до Dispose(): отмена прерывает ожидание и завершает цикл
         /// </summary>
         private async Task PollLoopAsync(CancellationToken token)
         {
@@ -110,7 +104,8 @@ namespace EasyAnalyzerGateway.ClientNotifications
 
         public void Dispose()
         {
-            Stop();
+            _cts?.Cancel();
+            _cts = null;
         }
     }
 }
